@@ -32,6 +32,11 @@ namespace Aldevex.Sdk {
 			return _initLastRefresh.AddMinutes(20) >= DateTime.Now && _needInitRefresh == false;
 		}
 
+		public void SetInitialized() {
+			_initLastRefresh = DateTime.Now;
+			_needInitRefresh = false;
+		}
+
 		public bool IsAuthenticated() {
 			// A token counts for 10 days from its creation time; the MinValue default means never
 			// authenticated.
