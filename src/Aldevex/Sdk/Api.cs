@@ -617,7 +617,7 @@ namespace Aldevex.Sdk
                 request.Content = new StringContent(
                     $"<QueueMessage><MessageText>{Convert.ToBase64String(Encoding.Default.GetBytes(payload.ToString()))}</MessageText></QueueMessage>",
                     Encoding.UTF8,
-                    "application/xml; charset=utf-8");
+                    "application/xml");
                 // The response is disposed without checking its status, so a failed post gives no
                 // signal to the caller.
                 using (var response = await _client.SendAsync(request).ConfigureAwait(false)) { }
