@@ -87,7 +87,7 @@ namespace Aldevex.Sdk
                 }
             }
 
-            message.Headers.Add("Authorization", _model.AuthenticationHeader);
+            message.Headers.TryAddWithoutValidation("Authorization", _model.AuthenticationHeader);
             return await _client.SendAsync(message).ConfigureAwait(false);
         }
 
