@@ -375,25 +375,31 @@ namespace Aldevex.Sdk
             if (_model.IsRefreshingContainers)
                 return;
             _model.IsRefreshingContainers = true;
-            using (var request = new HttpRequestMessage(HttpMethod.Get, ContainerUrl(string.Empty, true)))
+            try
             {
-                using (var response = await SendWithAuthentication(request).ConfigureAwait(false))
+                using (var request = new HttpRequestMessage(HttpMethod.Get, ContainerUrl(string.Empty, true)))
                 {
-                    // The flag is cleared as soon as a response arrives, whatever its status. A
-                    // failed status leaves the previous Containers in place.
-                    _model.IsRefreshingContainers = false;
-                    if (response.IsSuccessStatusCode)
+                    using (var response = await SendWithAuthentication(request).ConfigureAwait(false))
                     {
-                        using (Stream stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
+                        // A failed status leaves the previous Containers in place.
+                        if (response.IsSuccessStatusCode)
                         {
-                             // A missing "value" property sets Containers to null, not to an empty
-                             // array.
-                             _model.Containers = stream != null ? Helper.ToJson(stream)?.Value<JArray>("value") : null; ;
+                            using (Stream stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
+                            {
+                                 // A missing "value" property sets Containers to null, not to an empty
+                                 // array.
+                                 _model.Containers = stream != null ? Helper.ToJson(stream)?.Value<JArray>("value") : null; ;
+                            }
                         }
+
                     }
 
                 }
-
+            }
+            finally
+            {
+                // The flag is cleared however the refresh ends, also when the request throws.
+                _model.IsRefreshingContainers = false;
             }
 
         }
