@@ -35,6 +35,8 @@ namespace Aldevex.Sdk.Tests {
 			Assert.False(state.NeedUpdates());
 			state.UpdateVersion = "0.2.0";
 			Assert.True(state.NeedUpdates());
+			state.UpdateVersion = "0.1.10";
+			Assert.True(state.NeedUpdates());
 		}
 
 		[Fact]

@@ -44,9 +44,13 @@ namespace Aldevex.Sdk {
 		}
 
 		public bool NeedUpdates() {
-			// Versions are compared as plain strings, not numerically; nothing is reported until
-			// UpdateVersion is set.
-			return UpdateVersion != null && string.Compare(CurrentVersion, UpdateVersion) < 0;
+			// Versions are compared by their numbers, and as plain strings only where those are equal
+			// (a suffix such as "-beta"); nothing is reported until UpdateVersion is set.
+			if (UpdateVersion == null)
+				return false;
+			var current = new Version(CurrentVersion.Split('-')[0]);
+			var update = new Version(UpdateVersion.Split('-')[0]);
+			return current != update ? current < update : string.Compare(CurrentVersion, UpdateVersion) < 0;
 		}
 
 		public string Account { get; set; }
