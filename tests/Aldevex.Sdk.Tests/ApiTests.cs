@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Threading.Tasks;
 using Microsoft.WindowsAzure.Storage;
 using Newtonsoft.Json.Linq;
@@ -119,6 +120,11 @@ namespace Aldevex.Sdk.Tests {
 			foreach (JObject info in resources["value"])
 				Assert.True(await blobs.GetContainerReference(info.Value<string>("id") + "-o").GetBlockBlobReference(info.Value<string>("name")).ExistsAsync());
 			Assert.All((await api.GetContainers(true))[0]["items"], i => Assert.Equal("encoded", i.Value<string>("state")));
+
+			// A rejected encode or status request is raised, not taken as started or done.
+			var signedOut = new Api(new ApiState { UserName = "nobody", Password = "wrong", Account = "nobody" }, new LocalAPIEndpoint());
+			await Assert.ThrowsAsync<HttpRequestException>(() => signedOut.TriggerEncoding((JObject)resources["value"][0]));
+			await Assert.ThrowsAsync<HttpRequestException>(() => signedOut.WaitForEncodingToComplete(ids));
 		}
 
 		[Fact]

@@ -363,6 +363,8 @@ namespace Aldevex.Sdk
                             return;
                         }
                     }
+                    // An error status leaves the ids pending, so it is raised rather than taken as done.
+                    response.EnsureSuccessStatusCode();
                 }
             }
         }
@@ -478,10 +480,12 @@ namespace Aldevex.Sdk
             using (var request = new HttpRequestMessage(HttpMethod.Put, TriggerEncodingUrl()))
             {
                 request.Content = new StringContent(uploadInfo.ToString(), Encoding.UTF8, "application/json");
-                // The response is disposed without checking its status. The method always returns
-                // the same uploadInfo object it was given, so callers cannot tell from it whether
-                // encoding started.
-                using (var response = await SendWithAuthentication(request).ConfigureAwait(false)) { }
+                // A rejected request is raised. Otherwise the method returns the same uploadInfo
+                // object it was given.
+                using (var response = await SendWithAuthentication(request).ConfigureAwait(false))
+                {
+                    response.EnsureSuccessStatusCode();
+                }
 
             }
 
