@@ -625,7 +625,7 @@ namespace Aldevex.Sdk
             {
                 // https://docs.microsoft.com/en-us/rest/api/storageservices/queue-service-rest-api#put-message
                 request.Content = new StringContent(
-                    $"<QueueMessage><MessageText>{Convert.ToBase64String(Encoding.Default.GetBytes(payload.ToString()))}</MessageText></QueueMessage>",
+                    $"<QueueMessage><MessageText>{Convert.ToBase64String(Encoding.UTF8.GetBytes(payload.ToString()))}</MessageText></QueueMessage>",
                     Encoding.UTF8,
                     "application/xml");
                 // The response is disposed without checking its status, so a failed post gives no
