@@ -127,7 +127,7 @@ namespace Aldevex.Sdk
             // rather than a single container.
             string containerRouteParameter = string.IsNullOrWhiteSpace(containerName) ? "" : string.Format("/{0}", containerName);
             // "$expand" is added as a bare query flag with no value.
-            string expandParameter = expand ? $"?$expand" : "";
+            string expandParameter = expand ? "?$expand" : "";
             return string.Format("{0}api/{1}/containers{2}{3}", _endpoint.BaseUrl, _model.Account, containerRouteParameter, expandParameter);
         }
 
@@ -390,7 +390,7 @@ namespace Aldevex.Sdk
                             {
                                  // A missing "value" property sets Containers to null, not to an empty
                                  // array.
-                                 _model.Containers = stream != null ? Helper.ToJson(stream)?.Value<JArray>("value") : null; ;
+                                 _model.Containers = stream != null ? Helper.ToJson(stream)?.Value<JArray>("value") : null;
                             }
                         }
 
