@@ -136,7 +136,7 @@ namespace Aldevex.Sdk
             return string.Format("{0}api/{1}/containers/{2}/$synchronize", _endpoint.BaseUrl, _model.Account, containerId);
         }
 
-        private string InituploadresourcesUrl(string containerId)
+        private string InitUploadResourcesUrl(string containerId)
         {
             return string.Format("{0}api/{1}/containers/{2}/inituploadresources", _endpoint.BaseUrl, _model.Account, containerId);
         }
@@ -453,7 +453,7 @@ namespace Aldevex.Sdk
             {
                 {"value", new JArray(fileNames)}
             };
-            using (var request = new HttpRequestMessage(HttpMethod.Put, InituploadresourcesUrl(containerId)))
+            using (var request = new HttpRequestMessage(HttpMethod.Put, InitUploadResourcesUrl(containerId)))
             {
                 request.Content = new StringContent(bodyPayload.ToString(), Encoding.UTF8, "application/json");
                 using (var response = await SendWithAuthentication(request).ConfigureAwait(false))
