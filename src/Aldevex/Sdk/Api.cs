@@ -43,7 +43,7 @@ namespace Aldevex.Sdk
             Uri uri = new Uri(_endpoint.BaseUrl);
             _client = new HttpClient {BaseAddress = uri};
             _client.DefaultRequestHeaders.Clear();
-            // This keeps connections alive so they can be reused. The lease timeout above still
+            // This keeps connections alive so they can be reused. The lease timeout below still
             // limits how long each one lives.
             _client.DefaultRequestHeaders.ConnectionClose = false;
             _client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
@@ -76,8 +76,8 @@ namespace Aldevex.Sdk
                     {
                         var token = await GetAccessToken().ConfigureAwait(false);
                         // The token is stored with the local time it was fetched, so
-                        // IsAuthenticated can judge its age. If GetAccessToken returned null, null
-                        // is stored here as well.
+                        // IsAuthenticated can judge its age. If GetAccessToken returned null, the
+                        // stored header is left as it was.
                         _model.SetAuthenticationToken(token, DateTime.Now);
                     }
                 }
@@ -197,7 +197,7 @@ namespace Aldevex.Sdk
 
             }
             // Any non-success status gives null rather than an exception. SendWithAuthentication
-            // then stores that null as the token.
+            // then keeps the header it had.
             return null;
         }
 
