@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Aldevex.Sdk.Tests {
 	/// <summary>
-	/// One test a job, through Api and the stand-ins that `bash stubs/run dotnet test` starts.
+	/// Api's calls, through the stand-ins that `bash stubs/run dotnet test` starts.
 	/// </summary>
 	public class ApiTests {
 		static string NewName() => "t" + Guid.NewGuid().ToString("N").Substring(0, 12);
